@@ -535,7 +535,7 @@ internal static class Bootstrap
         string journal = Path.Combine(transaction, "journal");
         RecoveryRecord record = RecoveryJournal.Read(journal, session);
         if (record == null) throw new InvalidOperationException("Repair transaction is not awaiting recovery.");
-        if (record.Phase == 0 || record.Phase == RecoveryPhase.Prepared)
+        if (record.Phase == RecoveryPhase.Preparing || record.Phase == RecoveryPhase.Prepared)
         {
             // The service lock has already been acquired and preparation has not
             // published production files; remove only the exact retained namespace.
